@@ -89,11 +89,12 @@ namespace Calvitec.Tests
             Assert.StartsWith("未能载入星页阅读", panel.Text);
 
             CoreWebView2 c = shell.Controls.OfType<WebView2>().Single().CoreWebView2;
+            CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync();
             c.AddWebResourceRequestedFilter("https://comic.example/*",
                 CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
             c.WebResourceRequested += delegate(object s, CoreWebView2WebResourceRequestedEventArgs e)
             {
-                e.Response = new CoreWebView2Environment().CreateWebResourceResponse(new MemoryStream(
+                e.Response = env.CreateWebResourceResponse(new MemoryStream(
                     Encoding.UTF8.GetBytes("<title>" + e.Request.Uri + "</title>")), 200, "OK",
                     "Content-Type: text/html");
             };
