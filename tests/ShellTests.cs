@@ -42,10 +42,16 @@ namespace Calvitec.Tests
                 i => text == null || i.Text == text);
         }
 
+        /// <summary>Waits up to ten seconds for done; the caller asserts what it waited for.</summary>
+        private static async Task Until(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        }
+
         /// <summary>Waits until the status reads text, and fails if it never does.</summary>
         private static async Task Status(Shell shell, string text)
         {
-            for (int i = 0; i < 200 && Item(shell, null).Text != text; i++) await Task.Delay(50);
+            await Until(() => Item(shell, null).Text == text);
             Assert.Equal(text, Item(shell, null).Text);
         }
 
@@ -112,7 +118,7 @@ namespace Calvitec.Tests
             await Status(shell, "comic.example");
             Assert.True(Item(shell, "返回").Enabled);
             Item(shell, "返回").PerformClick();
-            for (int i = 0; i < 200 && c.Source != Navigation.Home; i++) await Task.Delay(50);
+            await Until(() => c.Source == Navigation.Home);
             Assert.Equal(Navigation.Home, c.Source);
             Assert.False(Item(shell, "返回").Enabled);
         }

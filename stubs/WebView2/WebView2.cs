@@ -277,8 +277,10 @@ namespace Microsoft.Web.WebView2.Core
         {
             Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in (r.Headers ?? "").Split('\n'))
-                if (line.IndexOf(':') > 0)
-                    headers[line.Substring(0, line.IndexOf(':')).Trim()] = line.Substring(line.IndexOf(':') + 1).Trim();
+            {
+                int colon = line.IndexOf(':');
+                if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
+            }
             return headers;
         }
 
