@@ -10,6 +10,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -162,7 +163,7 @@ namespace Calvitec
             BeginInvoke(new Action(Close));
         }
 
-        private async System.Threading.Tasks.Task Initialize()
+        private async Task Initialize()
         {
             try
             {
@@ -216,9 +217,9 @@ namespace Calvitec
                 c.NavigationStarting += delegate(object s,
                     CoreWebView2NavigationStartingEventArgs e)
                 {
-                    bool top = test ? string.Equals(e.Uri, Fixture, StringComparison.Ordinal)
+                    bool allowed = test ? string.Equals(e.Uri, Fixture, StringComparison.Ordinal)
                                     : Navigation.Allowed(e.Uri);
-                    if (!top)
+                    if (!allowed)
                     {
                         e.Cancel = true;
                         Message("已阻止站外导航");
