@@ -322,10 +322,11 @@ namespace Microsoft.Web.WebView2.WinForms
         public bool AllowExternalDrop { get; set; }
         public Color DefaultBackgroundColor { get { return text.BackColor; } set { text.BackColor = value; } }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        /// <summary>The environment holds nothing here, so none is made when it is left out.</summary>
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
-            if (environment == null) await CoreWebView2Environment.CreateAsync();
             if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(Show);
+            return Task.CompletedTask;
         }
 
         private void Show(string page, IHtmlAnchorElement[] found)
